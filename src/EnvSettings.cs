@@ -177,7 +177,7 @@ namespace T4MVCGen.Core
             // cached.
             if (_repository == null)
             {
-                return new JsonRepository<EnvSettings, string>();
+                return new JsonRepository<EnvSettings, string>(AppDataFolder);
             } else {
                 return _repository;
             }

@@ -112,7 +112,7 @@ namespace T4MVCGen.Core
             host.ControllerRootName = table.Name;
             host.Namespace = targetNamespace;
             host.FileExtensionValue = fileExtensionValue;
-            string input = File.ReadAllText(templateFileName);
+            string input = File.ReadAllText(host.TemplateFile);
 
 
             IModel model = new ST4bbyModel(table.Name, targetNamespace, table);
@@ -154,6 +154,7 @@ namespace T4MVCGen.Core
         {
             DataTable dataTable = new DataTable();
             SqlDataAdapter dataAdapter = new SqlDataAdapter(Utility.GetColumnQuery(table.Name), connection);
+            dataAdapter.SelectCommand.Parameters.AddWithValue("@TableName", table.Name);
             dataAdapter.Fill(dataTable);
 
             foreach (DataRow dataRow in dataTable.Rows)
