@@ -118,7 +118,7 @@ namespace T4MVCGen.Core
             IModel model = new ST4bbyModel(table.Name, targetNamespace, table);
             //pass the host a session with properties that will be available in the template directly
             ITextTemplatingSession session = new TextTemplatingSession();
-            session ["EntityName"] = targetNamespace;
+            session ["EntityName"] = table.Name;
             session["classname"] = table.Name;
             session["model"] = model;
 
