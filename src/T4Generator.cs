@@ -122,7 +122,7 @@ namespace T4MVCGen.Core
             session["classname"] = table.Name;
             session["model"] = model;
 
-            ((ITextTemplatingSessionHost)host).Session = session;
+            host.Session = session;
 
 
             Engine engine = new Engine();
