@@ -29,7 +29,7 @@ namespace T4MVCGen.Core
         private string _dtoSuffix;
         private string _outputDirectory;
 
-        private IJsonRepository<EnvSettings, string> _repositoryField;
+        private IJsonRepository<EnvSettings, string> _repository;
 
         public string BaseDir
         {
@@ -131,10 +131,10 @@ namespace T4MVCGen.Core
         /// Being private, this property is left out by Newtonsoft.Json's default serialization, so
         /// the repository is not written into the stored settings.
         /// </summary>
-        private IJsonRepository<EnvSettings, string> _repository
+        private IJsonRepository<EnvSettings, string> Repository
         {
-            get { return _repositoryField; }
-            set { _repositoryField = value; }
+            get { return _repository; }
+            set { _repository = value; }
         }
 
         public void LoadSettings()
@@ -175,11 +175,11 @@ namespace T4MVCGen.Core
         private IJsonRepository<EnvSettings, string> getRepository() {
             // When no repository has been set, each call creates a new default one and nothing is
             // cached.
-            if (_repository == null)
+            if (Repository == null)
             {
                 return new JsonRepository<EnvSettings, string>(AppDataFolder);
             } else {
-                return _repository;
+                return Repository;
             }
         }
     }
